@@ -1,0 +1,78 @@
+using System;
+using System.Net;
+
+namespace VirtualConsole.Networking.Tftp
+{
+    /// <summary>
+    /// Supplies arguments for the TransferCompleted event.
+    /// </summary>
+    public class TransferCompletedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Gets the remote host.
+        /// </summary>
+        /// <value>The remote host.</value>
+        public IPEndPoint RemoteHost
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Gets the transfer direction. <seealso cref="TransferDirection"/>
+        /// </summary>
+        /// <value>The transfer direction.</value>
+        public TransferDirection Direction
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Gets the name of the file.
+        /// </summary>
+        /// <value>The name of the file.</value>
+        public string Filename
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Gets the length of the file.
+        /// </summary>
+        /// <value>The length of the file.</value>
+        public long FileLength
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Gets the error count.
+        /// </summary>
+        /// <value>The error count.</value>
+        public int ErrorCount
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="TransferCompletedEventArgs"/> class.
+        /// </summary>
+        /// <param name="remoteHost">The remote host.</param>
+        /// <param name="direction">The direction.</param>
+        /// <param name="filename">The name of the file.</param>
+        /// <param name="fileLength">The length of the file.</param>
+        /// <param name="errorCount">The error count.</param>
+        public TransferCompletedEventArgs(IPEndPoint remoteHost, TransferDirection direction, string filename, long fileLength, int errorCount)
+        {
+            RemoteHost = remoteHost;
+            Direction = direction;
+            Filename = filename;
+            FileLength = fileLength;
+            ErrorCount = errorCount;
+        }
+    }
+}
