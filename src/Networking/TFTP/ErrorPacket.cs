@@ -73,7 +73,7 @@ namespace VirtualConsole.Networking.Tftp
 
             if (errorMessageLength > 0)
             {
-                ErrorMessage = Encoding.ASCII.GetString(packet, 2, errorMessageLength);
+                ErrorMessage = Encoding.ASCII.GetString(packet, 2, errorMessageLength).TrimEnd('\0');
             }
         }
 

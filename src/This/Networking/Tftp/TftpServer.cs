@@ -675,7 +675,7 @@ namespace VirtualConsole.Networking.Tftp {
 		}
 
 		private static Int64 GetFreeSpace(String filename) {
-			DriveInfo driveInfo = new DriveInfo(filename);
+			DriveInfo driveInfo = new DriveInfo(Path.GetDirectoryName(filename));
 			return driveInfo.AvailableFreeSpace;
 		}
 
@@ -798,6 +798,7 @@ namespace VirtualConsole.Networking.Tftp {
 					if(dataPacket.Data != null) {
 						state.FileWriter.Write(dataPacket.Data);
 					}
+					state.FileLength = state.FileStream.Length;
 					this.SendAck(state);
 					this.CloseConnection(state);
 
@@ -1110,7 +1111,7 @@ namespace VirtualConsole.Networking.Tftp {
 		private void ResendLastPacket(ConnectionState state) {
 			if (state.RetryCount >= RetryAttempts) {
 				this.CloseConnection(state);
-				OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, TransferDirection.Outgoing, state.Filename, "timeout"));
+				OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, ((state is ReadConnectionState) ? TransferDirection.Outgoing : TransferDirection.Incoming), state.Filename, "timeout"));
 			} else {
 				state.ErrorCount++;
 				state.RetryCount++;
