@@ -17,6 +17,15 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 				Assert.Equal("cancellation by user", test.WaitFor<TransferAbortedEventArgs>().Reason);
 				Assert.Equal(0, test.Server.TransfersCount);
 			}
+			using (TftpTestServer test = new TftpTestServer()) {
+				Byte[] block = new Byte[512];
+				new Random().NextBytes(block);
+				test.StartUpload(block);
+
+				test.Server.CancelTransfer(test.ClientEndPoint);
+				Assert.Equal(TransferDirection.Incoming, test.WaitFor<TransferAbortedEventArgs>().Direction);
+				Assert.False(TftpTestServer.TempFolderHolds(block));
+			}
 		}
 
 		[Fact]
@@ -30,6 +39,14 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 				Assert.Null(test.Receive(out tid, 500));
 				test.Send(new ReadRequestPacket("a.bin", TransferMode.Octet), test.EndPoint);
 				Assert.Null(test.Receive(out tid, 500));
+			}
+			using (TftpTestServer test = new TftpTestServer()) {
+				Byte[] block = new Byte[512];
+				new Random().NextBytes(block);
+				test.StartUpload(block);
+
+				test.Server.Stop();
+				Assert.False(TftpTestServer.TempFolderHolds(block));
 			}
 		}
 	}

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
 using Xunit;
 
 namespace VirtualConsole.Networking.Tftp.Tests {
@@ -22,6 +24,13 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 				Assert.Equal(TransferDirection.Outgoing, completed.Direction);
 				Assert.Equal(content.Length, completed.FileLength);
 				Assert.Equal(0, test.Server.TransfersCount);
+
+				// A file that cannot be opened, here locked by another writer, gets no answer and stops nothing.
+				IPEndPoint from;
+				using (new FileStream(Path.Combine(test.Root.FullName, "a.bin"), FileMode.Open, FileAccess.Write, FileShare.None)) {
+					test.Send(new ReadRequestPacket("a.bin", TransferMode.Octet), test.EndPoint);
+					Assert.Null(test.Receive(out from, 1000));
+				}
 			}
 		}
 

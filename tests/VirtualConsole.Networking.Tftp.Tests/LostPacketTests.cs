@@ -37,16 +37,18 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 			}
 			using (TftpTestServer test = new TftpTestServer(200)) {
 				test.Server.RetryAttempts = 2;
-				IPEndPoint tid;
+				Byte[] block = new Byte[512];
+				new Random().NextBytes(block);
 
-				test.Send(new WriteRequestPacket("w.bin", TransferMode.Octet), test.EndPoint);
-				for (Int32 i = 0; i < 3; i++) {
-					Assert.Equal(0, Assert.IsType<AckPacket>(test.Receive(out tid)).BlockNumber);
+				IPEndPoint tid = test.StartUpload(block);
+				for (Int32 i = 0; i < 2; i++) {
+					Assert.Equal(1, Assert.IsType<AckPacket>(test.Receive(out tid)).BlockNumber);
 				}
 				TransferAbortedEventArgs aborted = test.WaitFor<TransferAbortedEventArgs>();
 				Assert.Equal("timeout", aborted.Reason);
 				Assert.Equal(TransferDirection.Incoming, aborted.Direction);
 				Assert.Equal(0, test.Server.TransfersCount);
+				Assert.False(TftpTestServer.TempFolderHolds(block));
 			}
 		}
 	}

@@ -39,6 +39,10 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 			using (TftpTestServer test = new TftpTestServer()) {
 				AssertRefused(test, new ReadRequestPacket("dir/a.bin", TransferMode.Octet), ErrorCode.Undefined, DenyReason.InvalidFilename);
 			}
+			using (TftpTestServer test = new TftpTestServer()) {
+				// Saving the upload under ".." would fail after its last block was acknowledged.
+				AssertRefused(test, new WriteRequestPacket("..", TransferMode.Octet), ErrorCode.Undefined, DenyReason.InvalidFilename);
+			}
 		}
 
 		[Fact]

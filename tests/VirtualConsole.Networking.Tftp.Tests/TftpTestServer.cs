@@ -108,6 +108,35 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 		}
 
 		/// <summary>
+		/// Requests a write of w.bin, receives ACK 0, sends the block as a full DATA 1 and receives ACK 1; returns
+		/// the transfer's end point.
+		/// </summary>
+		public IPEndPoint StartUpload(Byte[] block) {
+			this.Send(new WriteRequestPacket("w.bin", TransferMode.Octet), this.EndPoint);
+			IPEndPoint transferEndPoint;
+			Assert.Equal(0, Assert.IsType<AckPacket>(this.Receive(out transferEndPoint)).BlockNumber);
+			this.Send(new DataPacket(1, block), transferEndPoint);
+			Assert.Equal(1, Assert.IsType<AckPacket>(this.Receive(out transferEndPoint)).BlockNumber);
+			return transferEndPoint;
+		}
+
+		/// <summary>
+		/// Whether a temp file holds the content, as the temp file of an upload does while it runs.
+		/// </summary>
+		public static Boolean TempFolderHolds(Byte[] content) {
+			foreach (String file in Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp")) {
+				try {
+					if (File.ReadAllBytes(file).SequenceEqual(content)) {
+						return true;
+					}
+				} catch (IOException) {
+					// Deleted meanwhile by another test's server.
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
 		/// Sends the read request, acknowledges an OACK with ACK 0, then receives and acknowledges DATA blocks
 		/// numbered one up, wrapping after 65535 and skipping a repeated block, until one is shorter than the block size.
 		/// </summary>

@@ -11,7 +11,7 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 		public void Upload_LandsInRootAndRaisesEvents_AndSameNameIsSavedAsCopy() {
 			using (TftpTestServer test = new TftpTestServer()) {
 				Byte[] content = new Byte[3 * 512 + 300];
-				new Random(1).NextBytes(content);
+				new Random().NextBytes(content);
 
 				Assert.IsType<AckPacket>(test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), content, 512));
 				TransferCompletedEventArgs completed = test.WaitFor<TransferCompletedEventArgs>();
@@ -19,6 +19,7 @@ namespace VirtualConsole.Networking.Tftp.Tests {
 				Assert.Equal(content.Length, completed.FileLength);
 				Assert.Equal(TransferDirection.Incoming, test.WaitFor<TransferStartedEventArgs>().Direction);
 				Assert.Equal(content, File.ReadAllBytes(Path.Combine(test.Root.FullName, "up.bin")));
+				Assert.False(TftpTestServer.TempFolderHolds(content));
 
 				Byte[] second = new Byte[100];
 				test.Upload(new WriteRequestPacket("up.bin", TransferMode.Octet), second, 512);

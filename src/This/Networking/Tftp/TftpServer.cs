@@ -454,6 +454,9 @@ namespace VirtualConsole.Networking.Tftp {
 
 				foreach (ConnectionState state in states) {
 					this.CloseConnection(state);
+					if (state is WriteConnectionState) {
+						File.Delete(((WriteConnectionState)state).TempFilename);
+					}
 				}
 			} catch (SocketException ex) {
 				System.Diagnostics.Trace.TraceError("Error in stop method. {0}.", ex);
@@ -554,7 +557,13 @@ namespace VirtualConsole.Networking.Tftp {
 			state.UdpClient = new UdpClient(state.LocalIPEndPoint);
 
 			// Open the file that the other party has requested.
-			FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+			FileStream fileStream;
+			try {
+				fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+			} catch {
+				state.UdpClient.Close();
+				throw;
+			}
 			state.FileStream = fileStream;
 			state.FileLength = fileStream.Length;
 
@@ -671,7 +680,7 @@ namespace VirtualConsole.Networking.Tftp {
 		}
 		
 		private static Boolean IsValidFilename(String filename) {
-			return !Path.GetInvalidFileNameChars().Any(invalidChar => filename.Contains(invalidChar.ToString()));
+			return !new[] { String.Empty, ".", ".." }.Contains(filename) && !Path.GetInvalidFileNameChars().Any(invalidChar => filename.Contains(invalidChar.ToString()));
 		}
 
 		private static Int64 GetFreeSpace(String filename) {
@@ -699,6 +708,9 @@ namespace VirtualConsole.Networking.Tftp {
 				catch (SocketException) { }
 
 				this.CloseConnection(state);
+				if (state is WriteConnectionState) {
+					File.Delete(((WriteConnectionState)state).TempFilename);
+				}
 				TransferDirection direction = ((state is ReadConnectionState) ? TransferDirection.Outgoing : TransferDirection.Incoming);
 				OnTransferAborted(new TransferAbortedEventArgs(remoteIPEndPoint, direction, state.Filename, "cancellation by user"));
 			}
@@ -720,6 +732,10 @@ namespace VirtualConsole.Networking.Tftp {
 					try {
 						this.HandleReadRequest(udpClient, rrqPacket, remoteIPEndPoint);
 					} catch (System.Security.SecurityException ex) {
+						System.Diagnostics.Trace.TraceError("Error while handling read request. {0}.", ex);
+					} catch (IOException ex) {
+						System.Diagnostics.Trace.TraceError("Error while handling read request. {0}.", ex);
+					} catch (UnauthorizedAccessException ex) {
 						System.Diagnostics.Trace.TraceError("Error while handling read request. {0}.", ex);
 					}
 				} else if ((state.LastSentPacket is OAckPacket) || (state.LastSentPacket is DataPacket && ((DataPacket)state.LastSentPacket).BlockNumber == 1)) {
@@ -814,8 +830,9 @@ namespace VirtualConsole.Networking.Tftp {
 						} while(File.Exists(filename));
 					}
 					try {
-						File.Copy(state.TempFilename, filename);
+						File.Move(state.TempFilename, filename);
 					} catch (UnauthorizedAccessException) {
+						File.Delete(state.TempFilename);
 						OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, TransferDirection.Incoming, state.Filename, "insufficient permissions to save file"));
 
 						return;
@@ -1111,6 +1128,9 @@ namespace VirtualConsole.Networking.Tftp {
 		private void ResendLastPacket(ConnectionState state) {
 			if (state.RetryCount >= RetryAttempts) {
 				this.CloseConnection(state);
+				if (state is WriteConnectionState) {
+					File.Delete(((WriteConnectionState)state).TempFilename);
+				}
 				OnTransferAborted(new TransferAbortedEventArgs(state.RemoteIPEndPoint, ((state is ReadConnectionState) ? TransferDirection.Outgoing : TransferDirection.Incoming), state.Filename, "timeout"));
 			} else {
 				state.ErrorCount++;
