@@ -3,7 +3,7 @@ using System;
 namespace VirtualConsole.Networking.Tftp
 {
     /// <summary>
-    /// Represents a <see cref="ProtocolPacket"/> related exception.
+    /// Represents a <see cref="Packet"/> related exception.
     /// </summary>
     [Serializable]
     public class InvalidPacketException : Exception

@@ -27,7 +27,7 @@ namespace VirtualConsole.Networking.Tftp
 
     public override string ToString()
     {
-      if (this.Options!.Count > 0)
+      if (this.Options.Count > 0)
       {
         StringBuilder options = new StringBuilder();
         foreach (KeyValuePair<string, string> opt in this.Options)

@@ -65,7 +65,7 @@ public abstract class RequestPacket : Packet
       this.Options.Add(split[i], split[i + 1]);
   }
 
-  public void AddOption(string option, string value) => this.Options!.Add(option, value);
+  public void AddOption(string option, string value) => this.Options.Add(option, value);
 
   private TransferMode GetTransferMode(string mode)
   {
@@ -86,7 +86,7 @@ public abstract class RequestPacket : Packet
     this.Write(this.Filename);
     this.Write(this.Mode.GetModeString());
 
-    foreach (KeyValuePair<string, string> opt in this.Options!)
+    foreach (KeyValuePair<string, string> opt in this.Options)
     {
       this.Write(opt.Key);
       this.Write(opt.Value);
